@@ -1,0 +1,86 @@
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace LocalTool.Themes
+{
+    public class DockingManager : Control
+    {
+        public static readonly DependencyProperty ThemeProperty = DependencyProperty.Register("Theme", typeof(Theme), typeof(DockingManager), new FrameworkPropertyMetadata(null, OnThemeChanged));
+
+        public ResourceDictionary currentThemeResourceDictionary;
+
+        [Bindable(true), Description("Gets/sets the Theme to be used for the controls in this framework."), Category("Other")]
+        public Theme Theme
+        {
+            get
+            {
+                return (Theme)GetValue(ThemeProperty);
+            }
+            set
+            {
+                SetValue(ThemeProperty, value);
+            }
+        }
+
+        private static void OnThemeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((DockingManager)d).OnThemeChanged(e);
+        }
+
+        /// <summary>
+        /// Removes the old theme's resources, then merges the new ones. A DictionaryTheme is
+        /// tracked through currentThemeResourceDictionary. Any other theme is removed by finding
+        /// the dictionary whose Source equals its first URI, so only that one dictionary is taken
+        /// out.
+        /// </summary>
+        protected virtual void OnThemeChanged(DependencyPropertyChangedEventArgs e)
+        {
+            Theme theme = e.OldValue as Theme;
+            ResourceDictionary resources = base.Resources;
+            if (theme != null)
+            {
+                if (theme is DictionaryTheme)
+                {
+                    if (currentThemeResourceDictionary != null)
+                    {
+                        resources.MergedDictionaries.Remove(currentThemeResourceDictionary);
+                        currentThemeResourceDictionary = null;
+                    }
+                }
+                else
+                {
+                    ResourceDictionary resourceDictionary = resources.MergedDictionaries.FirstOrDefault((ResourceDictionary r) => r.Source == theme.GetExtensionTheme()[0]);
+                    if (resourceDictionary != null)
+                    {
+                        resources.MergedDictionaries.Remove(resourceDictionary);
+                    }
+                }
+            }
+
+            // A null new value leaves no theme resources merged.
+            if (!(e.NewValue is Theme))
+            {
+                return;
+            }
+
+            if ((e.NewValue as Theme) is DictionaryTheme dictionaryTheme)
+            {
+                currentThemeResourceDictionary = dictionaryTheme.ThemeResourceDictionary;
+                resources.MergedDictionaries.Add(currentThemeResourceDictionary);
+                return;
+            }
+
+            // Adds one dictionary per URI in list order. In WPF, dictionaries merged later take
+            // precedence on duplicate keys.
+            foreach (var item in (e.NewValue as Theme).GetExtensionTheme())
+            {
+                resources.MergedDictionaries.Add(new ResourceDictionary
+                {
+                    Source = item
+                });
+            }
+        }
+    }
+}
