@@ -31,9 +31,8 @@ namespace LocalTool.Themes
 
         /// <summary>
         /// Removes the old theme's resources, then merges the new ones. A DictionaryTheme is
-        /// tracked through currentThemeResourceDictionary. Any other theme is removed by finding
-        /// the dictionary whose Source equals its first URI, so only that one dictionary is taken
-        /// out.
+        /// tracked through currentThemeResourceDictionary. Any other theme is removed by finding,
+        /// for each of its URIs, the dictionary whose Source equals it.
         /// </summary>
         protected virtual void OnThemeChanged(DependencyPropertyChangedEventArgs e)
         {
@@ -51,10 +50,13 @@ namespace LocalTool.Themes
                 }
                 else
                 {
-                    ResourceDictionary resourceDictionary = resources.MergedDictionaries.FirstOrDefault((ResourceDictionary r) => r.Source == theme.GetExtensionTheme()[0]);
-                    if (resourceDictionary != null)
+                    foreach (var uri in theme.GetExtensionTheme())
                     {
-                        resources.MergedDictionaries.Remove(resourceDictionary);
+                        ResourceDictionary resourceDictionary = resources.MergedDictionaries.FirstOrDefault((ResourceDictionary r) => r.Source == uri);
+                        if (resourceDictionary != null)
+                        {
+                            resources.MergedDictionaries.Remove(resourceDictionary);
+                        }
                     }
                 }
             }

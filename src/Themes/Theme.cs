@@ -7,8 +7,8 @@ namespace LocalTool.Themes
     public abstract class Theme : DependencyObject
     {
         /// <summary>
-        /// URIs of the resource dictionaries that DockingManager merges in order. The first URI is
-        /// also used to find the dictionary to remove when the theme changes.
+        /// URIs of the resource dictionaries that DockingManager merges in order, and removes by the
+        /// same URIs when the theme changes.
         /// </summary>
         public abstract List<Uri> GetExtensionTheme();
     }

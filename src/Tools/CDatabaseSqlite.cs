@@ -225,9 +225,8 @@ namespace LocalTool.Tools
 
         /// <summary>
         /// Deletes rows that match every non-default property of t, joined with AND. Strings that
-        /// are null or empty, or whose text is "0", are skipped, as are DateTime values whose text
-        /// is "0001/1/1 0:00:00". A null string property throws inside the loop; the catch swallows
-        /// it and nothing is deleted.
+        /// are null or empty, or whose text is "0", are skipped, as are unset DateTime values; a set
+        /// DateTime is matched as "yyyy-MM-dd HH:mm:ss", the form the rows hold.
         /// </summary>
         public void ClearDatabase(T t)
         {
@@ -238,18 +237,16 @@ namespace LocalTool.Tools
                 {
                     if (runtimeProperty.PropertyType == typeof(string))
                     {
-                        if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t).ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
+                        if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t)?.ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
                         {
                             text += $"{runtimeProperty.Name}='{runtimeProperty.GetValue(t).ToString().Replace("'", "''")}' And ";
                         }
                     }
                     else if (runtimeProperty.PropertyType == typeof(DateTime))
                     {
-                        // The comparison uses DateTime.ToString in the current culture, so it only
-                        // matches the default value where that culture produces this exact text.
-                        if (runtimeProperty.GetValue(t).ToString() != "0001/1/1 0:00:00")
+                        if ((DateTime)runtimeProperty.GetValue(t) != default(DateTime))
                         {
-                            text += $"{runtimeProperty.Name}='{runtimeProperty.GetValue(t)}' And ";
+                            text += $"{runtimeProperty.Name}='{(DateTime)runtimeProperty.GetValue(t):yyyy-MM-dd HH:mm:ss}' And ";
                         }
                     }
                     else if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t).ToString()) && runtimeProperty.GetValue(t).ToString() != "0")

@@ -1,0 +1,8 @@
+namespace LocalTool.Tools
+{
+    public enum EncryptionMode
+    {
+        None,
+        AES
+    }
+}
