@@ -1,3 +1,4 @@
+// Stand-in for the devices on the network that answer UdpTool, which are not to be had here.
 using LocalTool.Tools;
 using Newtonsoft.Json;
 using System;
@@ -9,9 +10,8 @@ using System.Text;
 namespace DeviceStandIn
 {
     /// <summary>
-    /// Stand-in for the devices on the network that answer UdpTool, since no device is to be had
-    /// here. DeviceStandIn.exe [--aes] PORT MAC [MAC...] listens on 127.0.0.1:PORT until it is
-    /// stopped, and answers each request once for each MAC, in the order given.
+    /// DeviceStandIn.exe [--aes] PORT MAC [MAC...] listens on 127.0.0.1:PORT until it is stopped,
+    /// and answers each request once for each MAC, in the order given.
     /// </summary>
     public static class Program
     {
