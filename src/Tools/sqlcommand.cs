@@ -42,13 +42,11 @@ namespace LocalTool.Tools
     public static class RemarkExtension
     {
         /// <summary>
-        /// The text of the value's Remark attribute, or "" when it has none.
+        /// The text of the value's Remark attribute.
         /// </summary>
         public static string GetRemark(this Enum value)
         {
-            FieldInfo field = value.GetType().GetField(value.ToString());
-            RemarkAttribute remark = field?.GetCustomAttribute<RemarkAttribute>();
-            return remark == null ? "" : remark.Remark;
+            return value.GetType().GetField(value.ToString()).GetCustomAttribute<RemarkAttribute>().Remark;
         }
     }
 }
