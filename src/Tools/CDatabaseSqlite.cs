@@ -130,13 +130,14 @@ namespace LocalTool.Tools
         }
 
         /// <summary>
-        /// Every call creates a new file named from the current time to ten-thousandths of a
-        /// second, giving 18 digits. It opens the file, then creates the table, which needs the
-        /// open connection.
+        /// Every call first closes and deletes the file of the call before, then creates a new file
+        /// named from the current time to ten-thousandths of a second, giving 18 digits. It opens
+        /// the file, then creates the table, which needs the open connection.
         /// </summary>
         public void CreateNewDatabase()
         {
             fileTool.Pathjudgment("SQLite");
+            Close();
             string text = DateTime.Now.ToString("yyyyMMddHHmmssffff");
             sqlitefilepath = $"SQLite//{text}.sqlite";
             SQLiteConnection.CreateFile(sqlitefilepath);
@@ -190,7 +191,10 @@ namespace LocalTool.Tools
             DataTable dataTable = CDataConversionTool.GetDataTable(cData);
             // With synchronous off, SQLite does not wait for disk flushes. The setting stays in
             // effect on this connection afterwards.
-            new SQLiteCommand("pragma synchronous = 0", conn).ExecuteNonQuery();
+            using (cmd = new SQLiteCommand("pragma synchronous = 0", conn))
+            {
+                cmd.ExecuteNonQuery();
+            }
             using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
             {
                 try
@@ -224,9 +228,10 @@ namespace LocalTool.Tools
         }
 
         /// <summary>
-        /// Deletes rows that match every non-default property of t, joined with AND. Strings that
-        /// are null or empty, or whose text is "0", are skipped, as are unset DateTime values; a set
-        /// DateTime is matched as "yyyy-MM-dd HH:mm:ss", the form the rows hold.
+        /// Deletes rows that match every non-default property of t that has a column, joined with
+        /// AND, and rethrows any failure. Strings that are null or empty, or whose text is "0", are
+        /// skipped, as are unset DateTime values; a set DateTime is matched as
+        /// "yyyy-MM-dd HH:mm:ss", the form the rows hold.
         /// </summary>
         public void ClearDatabase(T t)
         {
@@ -235,6 +240,11 @@ namespace LocalTool.Tools
                 string text = "";
                 foreach (PropertyInfo runtimeProperty in t.GetType().GetRuntimeProperties())
                 {
+                    if (!DataTableColumns.Contains(runtimeProperty.Name))
+                    {
+                        continue;
+                    }
+
                     if (runtimeProperty.PropertyType == typeof(string))
                     {
                         if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t)?.ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
@@ -270,6 +280,7 @@ namespace LocalTool.Tools
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -298,7 +309,7 @@ namespace LocalTool.Tools
                         {
                             if (table_Parameter.Value == typeof(string))
                             {
-                                text2 += $"\"{table_Parameter.Key}\":\"{reader[table_Parameter.Key]}\",";
+                                text2 += $"\"{table_Parameter.Key}\":{JsonConvert.ToString(reader[table_Parameter.Key].ToString())},";
                             }
 
                             if (table_Parameter.Value == typeof(int) || table_Parameter.Value == typeof(int))
@@ -328,6 +339,8 @@ namespace LocalTool.Tools
                         text2 += "}";
                         observableCollection.Add(JsonConvert.DeserializeObject<T>(text2));
                     }
+
+                    reader.Close();
                 }
             }
             catch (Exception)
@@ -353,14 +366,19 @@ namespace LocalTool.Tools
         }
 
         /// <summary>
-        /// Builds "(v1,v2,...)" in property order. A string "O'Neil" and an int 3 give
-        /// "('O''Neil',3)", and a null string gives ''.
+        /// Builds "(v1,v2,...)" in property order, from the properties that have a column. A string
+        /// "O'Neil" and an int 3 give "('O''Neil',3)", and a null string gives ''.
         /// </summary>
         private string Get_DataType_String(T t)
         {
             string text = "(";
             foreach (PropertyInfo runtimeProperty in t.GetType().GetRuntimeProperties())
             {
+                if (!DataTableColumns.Contains(runtimeProperty.Name))
+                {
+                    continue;
+                }
+
                 if (runtimeProperty.PropertyType == typeof(string))
                 {
                     text += $"'{runtimeProperty.GetValue(t)?.ToString().Replace("'", "''")}',";
@@ -382,8 +400,9 @@ namespace LocalTool.Tools
         }
 
         /// <summary>
-        /// Runs from the finalizer. Pooled connections keep the file open, so the pools are cleared
-        /// and finalizers are run before the file is deleted.
+        /// Runs from the finalizer, and from CreateNewDatabase for the file before. Pooled
+        /// connections keep the file open, so the pools are cleared and finalizers are run before
+        /// the file is deleted.
         /// </summary>
         private void Close()
         {

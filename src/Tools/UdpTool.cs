@@ -353,12 +353,13 @@ namespace LocalTool.Tools
         }
 
         /// <summary>
-        /// Stamps the host name, local time and a 1-based index (Count + 1), then notifies
-        /// OnDeviceSearched before adding. The handler runs on the receive thread.
+        /// Stamps this host's name where the reply carries none, the local time and a 1-based index
+        /// (Count + 1), then notifies OnDeviceSearched before adding. The handler runs on the
+        /// receive thread.
         /// </summary>
         private void SaveJsonList(ObservableCollection<JsonTool> jsonlist)
         {
-            json.HN = Dns.GetHostName();
+            json.HN = json.HN ?? Dns.GetHostName();
             json.TS = DateTime.Now.ToString("yyyy/MM/dd") + " " + DateTime.Now.ToString("HH:mm:ss");
             json.Index = (jsonlist.Count + 1).ToString();
             OnDeviceSearched?.Invoke(json);

@@ -17,6 +17,8 @@ namespace LocalTool.Tests
         public double Value { get; set; }
 
         public DateTime Stamp { get; set; }
+
+        public bool Done { get; set; }
     }
 
     public class CDatabaseSqliteTests
@@ -46,7 +48,7 @@ namespace LocalTool.Tests
             List<Rec> list = new List<Rec>
             {
                 new Rec { Name = "二号", Id = 2, Value = -0.75, Stamp = Day.AddDays(1) },
-                new Rec { Name = "three", Id = 3, Value = 1e6, Stamp = Day.AddSeconds(-15) },
+                new Rec { Name = "say \"3\" C:\\", Id = 3, Value = 1e6, Stamp = Day.AddSeconds(-15) },
             };
             db.AddLcmData(list);
 
