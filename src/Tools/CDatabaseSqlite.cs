@@ -137,7 +137,11 @@ namespace LocalTool.Tools
         public void CreateNewDatabase()
         {
             fileTool.Pathjudgment("SQLite");
-            Close();
+            if (conn != null)
+            {
+                Close();
+            }
+
             string text = DateTime.Now.ToString("yyyyMMddHHmmssffff");
             sqlitefilepath = $"SQLite//{text}.sqlite";
             SQLiteConnection.CreateFile(sqlitefilepath);
