@@ -60,7 +60,7 @@ namespace LocalTool.Tools
         {
             Type type = model.GetType();
             db_TableName = type.Name;
-            DB_CREATE_TABLE = this.DB_CREATE_TABLE + type.Name + "(";
+            DB_CREATE_TABLE = DB_CREATE_TABLE + type.Name + "(";
             DB_INSERT = DB_INSERT + type.Name + "(";
             DB_SELECT += type.Name;
             Table_Parameter_Dictionary = new Dictionary<string, Type>();
@@ -76,7 +76,7 @@ namespace LocalTool.Tools
                     DB_INSERT += runtimeProperty.Name + ",";
                     DataTableColumns.Add(runtimeProperty.Name);
                 }
-                if (runtimeProperty.PropertyType == typeof(int) || runtimeProperty.PropertyType == typeof(int))
+                if (runtimeProperty.PropertyType == typeof(int))
                 {
                     DB_CREATE_TABLE += runtimeProperty.Name + " integer,";
                     DB_INSERT += runtimeProperty.Name + ",";
@@ -316,7 +316,7 @@ namespace LocalTool.Tools
                                 text2 += $"\"{table_Parameter.Key}\":{JsonConvert.ToString(reader[table_Parameter.Key].ToString())},";
                             }
 
-                            if (table_Parameter.Value == typeof(int) || table_Parameter.Value == typeof(int))
+                            if (table_Parameter.Value == typeof(int))
                             {
                                 text2 += $"\"{table_Parameter.Key}\":{Convert.ToInt32(reader[table_Parameter.Key])},";
                             }
@@ -395,9 +395,7 @@ namespace LocalTool.Tools
                     continue;
                 }
 
-                string text2 = text;
-                object value = runtimeProperty.GetValue(t);
-                text = text2 + (value?.ToString() ?? null) + ",";
+                text += runtimeProperty.GetValue(t)?.ToString() + ",";
             }
 
             return text.Remove(text.Length - 1, 1) + ")";
