@@ -199,11 +199,11 @@ namespace LocalTool.Tools
             {
                 cmd.ExecuteNonQuery();
             }
-            using (SQLiteTransaction sQLiteTransaction = conn.BeginTransaction())
+            using (SQLiteTransaction transaction = conn.BeginTransaction())
             {
                 try
                 {
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand(DB_INSERT_DataTable, conn))
+                    using (SQLiteCommand command = new SQLiteCommand(DB_INSERT_DataTable, conn))
                     {
                         foreach (DataRow row in dataTable.Rows)
                         {
@@ -211,21 +211,21 @@ namespace LocalTool.Tools
                             {
                                 // The DataTable needs a column named after each entry in
                                 // DataTableColumns, or the row indexer throws.
-                                sQLiteCommand.Parameters.Add(new SQLiteParameter("@" + DataTableColumns[i], row[DataTableColumns[i]]));
+                                command.Parameters.Add(new SQLiteParameter("@" + DataTableColumns[i], row[DataTableColumns[i]]));
                             }
 
-                            sQLiteCommand.ExecuteNonQuery();
+                            command.ExecuteNonQuery();
                             // Cleared so the next row does not add a second set of the same
                             // parameter names.
-                            sQLiteCommand.Parameters.Clear();
+                            command.Parameters.Clear();
                         }
                     }
 
-                    sQLiteTransaction.Commit();
+                    transaction.Commit();
                 }
                 catch
                 {
-                    sQLiteTransaction.Rollback();
+                    transaction.Rollback();
                     throw;
                 }
             }
@@ -308,40 +308,40 @@ namespace LocalTool.Tools
                     reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
-                        string text2 = "{";
+                        string jsonText = "{";
                         foreach (KeyValuePair<string, Type> table_Parameter in Table_Parameter_Dictionary)
                         {
                             if (table_Parameter.Value == typeof(string))
                             {
-                                text2 += $"\"{table_Parameter.Key}\":{JsonConvert.ToString(reader[table_Parameter.Key].ToString())},";
+                                jsonText += $"\"{table_Parameter.Key}\":{JsonConvert.ToString(reader[table_Parameter.Key].ToString())},";
                             }
 
                             if (table_Parameter.Value == typeof(int))
                             {
-                                text2 += $"\"{table_Parameter.Key}\":{Convert.ToInt32(reader[table_Parameter.Key])},";
+                                jsonText += $"\"{table_Parameter.Key}\":{Convert.ToInt32(reader[table_Parameter.Key])},";
                             }
 
                             if (table_Parameter.Value == typeof(double))
                             {
-                                text2 += $"\"{table_Parameter.Key}\":{Convert.ToDouble(reader[table_Parameter.Key])},";
+                                jsonText += $"\"{table_Parameter.Key}\":{Convert.ToDouble(reader[table_Parameter.Key])},";
                             }
 
                             if (table_Parameter.Value == typeof(float))
                             {
-                                text2 += $"\"{table_Parameter.Key}\":{Convert.ToSingle(reader[table_Parameter.Key])},";
+                                jsonText += $"\"{table_Parameter.Key}\":{Convert.ToSingle(reader[table_Parameter.Key])},";
                             }
 
                             if (table_Parameter.Value == typeof(DateTime))
                             {
                                 // Json.NET accepts single-quoted strings, so the quoted date
                                 // parses into the DateTime property.
-                                text2 += $"\"{table_Parameter.Key}\":'{Convert.ToDateTime(reader[table_Parameter.Key]).ToString("yyyy-MM-dd HH:mm:ss")}',";
+                                jsonText += $"\"{table_Parameter.Key}\":'{Convert.ToDateTime(reader[table_Parameter.Key]).ToString("yyyy-MM-dd HH:mm:ss")}',";
                             }
                         }
 
-                        text2 = text2.Remove(text2.Length - 1, 1);
-                        text2 += "}";
-                        observableCollection.Add(JsonConvert.DeserializeObject<T>(text2));
+                        jsonText = jsonText.Remove(jsonText.Length - 1, 1);
+                        jsonText += "}";
+                        observableCollection.Add(JsonConvert.DeserializeObject<T>(jsonText));
                     }
 
                     reader.Close();
