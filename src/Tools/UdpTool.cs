@@ -32,7 +32,7 @@ namespace LocalTool.Tools
 
         public ObservableCollection<JsonTool> Jsonerrorlist { get; private set; } = new ObservableCollection<JsonTool>();
 
-        private AESSystem aESTool = new AESSystem();
+        private AESSystem aesTool = new AESSystem();
 
         public string RecString { get; private set; }
 
@@ -98,19 +98,19 @@ namespace LocalTool.Tools
         {
             try
             {
-                byte[] array = null;
+                byte[] bytes = null;
                 switch (_encryptionMode)
                 {
                     case EncryptionMode.AES:
-                        array = aESTool.EncryptStringToBytes_Aes(msg);
+                        bytes = aesTool.EncryptStringToBytes_Aes(msg);
                         break;
                     case EncryptionMode.None:
                         // Uses the same gb2312 encoding that Rec decodes with.
-                        array = Encoding.GetEncoding("gb2312").GetBytes(msg);
+                        bytes = Encoding.GetEncoding("gb2312").GetBytes(msg);
                         break;
                 }
 
-                socketClient.Send(array);
+                socketClient.Send(bytes);
             }
             catch (Exception)
             {
@@ -297,7 +297,7 @@ namespace LocalTool.Tools
                         {
                             case EncryptionMode.AES:
                                 // Cuts the text at the first NUL, dropping padding.
-                                RecString = aESTool.DecryptStringFromBytes_Aes(receivebyte).Split('\0')[0];
+                                RecString = aesTool.DecryptStringFromBytes_Aes(receivebyte).Split('\0')[0];
                                 break;
                             case EncryptionMode.None:
                                 RecString = Encoding.GetEncoding("gb2312").GetString(receivebyte).Split('\0')[0];
@@ -308,34 +308,34 @@ namespace LocalTool.Tools
                         {
                             if (json.CMD == "O")
                             {
-                                bool flag = false;
-                                foreach (JsonTool jsonlist in Jsonlist)
+                                bool found = false;
+                                foreach (JsonTool item in Jsonlist)
                                 {
-                                    if (jsonlist.MAC == json.MAC)
+                                    if (item.MAC == json.MAC)
                                     {
-                                        flag = true;
+                                        found = true;
                                         break;
                                     }
                                 }
 
-                                if (!flag)
+                                if (!found)
                                 {
                                     SaveJsonList(Jsonlist);
                                 }
                             }
                             else if (json.CMD == "E")
                             {
-                                bool flag2 = false;
-                                foreach (JsonTool jsonerrorlist in Jsonerrorlist)
+                                bool found = false;
+                                foreach (JsonTool item in Jsonerrorlist)
                                 {
-                                    if (jsonerrorlist.MAC == json.MAC)
+                                    if (item.MAC == json.MAC)
                                     {
-                                        flag2 = true;
+                                        found = true;
                                         break;
                                     }
                                 }
 
-                                if (!flag2)
+                                if (!found)
                                 {
                                     SaveJsonList(Jsonerrorlist);
                                 }
