@@ -37,7 +37,7 @@ namespace LocalTool.Themes
         protected virtual void OnThemeChanged(DependencyPropertyChangedEventArgs e)
         {
             Theme theme = e.OldValue as Theme;
-            ResourceDictionary resources = base.Resources;
+            ResourceDictionary resources = Resources;
             if (theme != null)
             {
                 if (theme is DictionaryTheme)
@@ -52,7 +52,7 @@ namespace LocalTool.Themes
                 {
                     foreach (var uri in theme.GetExtensionTheme())
                     {
-                        ResourceDictionary resourceDictionary = resources.MergedDictionaries.FirstOrDefault((ResourceDictionary r) => r.Source == uri);
+                        ResourceDictionary resourceDictionary = resources.MergedDictionaries.FirstOrDefault(r => r.Source == uri);
                         if (resourceDictionary != null)
                         {
                             resources.MergedDictionaries.Remove(resourceDictionary);
@@ -67,7 +67,7 @@ namespace LocalTool.Themes
                 return;
             }
 
-            if ((e.NewValue as Theme) is DictionaryTheme dictionaryTheme)
+            if (e.NewValue is DictionaryTheme dictionaryTheme)
             {
                 currentThemeResourceDictionary = dictionaryTheme.ThemeResourceDictionary;
                 resources.MergedDictionaries.Add(currentThemeResourceDictionary);
