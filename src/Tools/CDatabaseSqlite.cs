@@ -233,58 +233,51 @@ namespace LocalTool.Tools
 
         /// <summary>
         /// Deletes rows that match every non-default property of t that has a column, joined with
-        /// AND, and rethrows any failure. Strings that are null or empty, or whose text is "0", are
-        /// skipped, as are unset DateTime values; a set DateTime is matched as
+        /// AND; a failure reaches the caller. Strings that are null or empty, or whose text is "0",
+        /// are skipped, as are unset DateTime values; a set DateTime is matched as
         /// "yyyy-MM-dd HH:mm:ss", the form the rows hold.
         /// </summary>
         public void ClearDatabase(T t)
         {
-            try
+            string text = "";
+            foreach (PropertyInfo runtimeProperty in t.GetType().GetRuntimeProperties())
             {
-                string text = "";
-                foreach (PropertyInfo runtimeProperty in t.GetType().GetRuntimeProperties())
+                if (!DataTableColumns.Contains(runtimeProperty.Name))
                 {
-                    if (!DataTableColumns.Contains(runtimeProperty.Name))
-                    {
-                        continue;
-                    }
-
-                    if (runtimeProperty.PropertyType == typeof(string))
-                    {
-                        if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t)?.ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
-                        {
-                            text += $"{runtimeProperty.Name}='{runtimeProperty.GetValue(t).ToString().Replace("'", "''")}' And ";
-                        }
-                    }
-                    else if (runtimeProperty.PropertyType == typeof(DateTime))
-                    {
-                        if ((DateTime)runtimeProperty.GetValue(t) != default(DateTime))
-                        {
-                            text += $"{runtimeProperty.Name}='{(DateTime)runtimeProperty.GetValue(t):yyyy-MM-dd HH:mm:ss}' And ";
-                        }
-                    }
-                    else if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t).ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
-                    {
-                        text += $"{runtimeProperty.Name}={runtimeProperty.GetValue(t)} And ";
-                    }
+                    continue;
                 }
 
-                if (!string.IsNullOrEmpty(text))
+                if (runtimeProperty.PropertyType == typeof(string))
                 {
-                    // Removes "And " from the end and leaves a trailing space: "Id=3 And " becomes
-                    // "Id=3 ".
-                    text = text.Remove(text.Length - 4, 4);
-                    string commandText = string.Format(sqlcommand.DB_DELETE_WHERE.GetRemark(), MyObject.GetType().Name, text);
-                    using (cmd = conn.CreateCommand())
+                    if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t)?.ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
                     {
-                        cmd.CommandText = commandText;
-                        cmd.ExecuteNonQuery();
+                        text += $"{runtimeProperty.Name}='{runtimeProperty.GetValue(t).ToString().Replace("'", "''")}' And ";
                     }
+                }
+                else if (runtimeProperty.PropertyType == typeof(DateTime))
+                {
+                    if ((DateTime)runtimeProperty.GetValue(t) != default(DateTime))
+                    {
+                        text += $"{runtimeProperty.Name}='{(DateTime)runtimeProperty.GetValue(t):yyyy-MM-dd HH:mm:ss}' And ";
+                    }
+                }
+                else if (!string.IsNullOrEmpty(runtimeProperty.GetValue(t).ToString()) && runtimeProperty.GetValue(t).ToString() != "0")
+                {
+                    text += $"{runtimeProperty.Name}={runtimeProperty.GetValue(t)} And ";
                 }
             }
-            catch (Exception)
+
+            if (!string.IsNullOrEmpty(text))
             {
-                throw;
+                // Removes "And " from the end and leaves a trailing space: "Id=3 And " becomes
+                // "Id=3 ".
+                text = text.Remove(text.Length - 4, 4);
+                string commandText = string.Format(sqlcommand.DB_DELETE_WHERE.GetRemark(), MyObject.GetType().Name, text);
+                using (cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = commandText;
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 
